@@ -432,6 +432,7 @@ FOR FLUTTER:
         {
             string pidFile = Path.Combine(Path.GetTempPath(), "samplevpn.pid");
             bool killed = false;
+            System.ComponentModel.Win32Exception killError = null;
 
             // Try PID file first
             if (File.Exists(pidFile))
@@ -449,6 +450,11 @@ FOR FLUTTER:
                 {
                     // Process not found
                     File.Delete(pidFile);
+                }
+                catch (System.ComponentModel.Win32Exception ex)
+                {
+                    // Not allowed to end it, such as an elevated OpenVPN from a non-elevated shell
+                    killError = ex;
                 }
                 catch
                 {
@@ -469,6 +475,7 @@ FOR FLUTTER:
                             process.WaitForExit(3000);
                             killed = true;
                         }
+                        catch (System.ComponentModel.Win32Exception ex) { killError = ex; }
                         catch { }
                     }
 
@@ -493,6 +500,11 @@ FOR FLUTTER:
                     message = "Disconnected from VPN",
                     timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss")
                 });
+            }
+            else if (killError != null)
+            {
+                WriteError($"Disconnect error: {killError.Message}");
+                Environment.Exit(1);
             }
             else
             {

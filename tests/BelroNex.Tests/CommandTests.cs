@@ -63,6 +63,9 @@ public class CommandTests
     {
         using var box = new Sandbox(adapter: true, server: true);
         box.Connect();
+        var (code, output) = box.RunAsNobody("disconnect"); // may not end root's OpenVPN
+        Assert.Equal(1, code);
+        Assert.Contains("\"error\":\"Disconnect error", output);
         Assert.Equal("Disconnected from VPN", Text(box.Json("disconnect"), "message"));
         var status = box.Json("status");
         Assert.Equal(("False", "Down"), (Text(status, "connected"), Text(status, "adapterStatus")));
